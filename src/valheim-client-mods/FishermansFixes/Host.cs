@@ -54,4 +54,153 @@ namespace FishermansFixes
             return new Settings(bait, lower, levelLock, rods, craft, rodRecipe, trt, yaml);
         }
     }
+
+    internal sealed class LiveConfig : IDisposable
+    {
+        internal static LiveConfig Active;
+        private readonly ConfigFile config;
+        private readonly ConfigEntry<bool> bait, lower, levelLock, rods, craft, treasure;
+        private readonly ConfigEntry<string> rodRecipe;
+        private readonly ConfigEntryBase[] entries;
+        private string[] own;
+        private Settings local, remote;
+        private string yaml = "", error;
+        private bool client, received;
+        private float nextPoll;
+        private DateTime written;
+        private long length;
+        internal event Action Refresh, AuthorityChanged;
+
+        internal LiveConfig(ConfigFile file)
+        {
+            config = file;
+            bait = Bind("1 - Bait", "Bait", true, "Fish bite the baits that FishermansFixes/baits.yaml gives them.", 3);
+            lower = Bind("1 - Bait", "Lower Tier Progression", true, "A bait also catches the fish of the baits of lower biomes.", 2);
+            levelLock = Bind("1 - Bait", "Level Lock", true, "A bait needs the Fishing level of its levelUnlock.", 1);
+            rods = Bind("2 - Fishingrods", "Fishingrods", true, "Change the FishingRod's recipes.", 3);
+            craft = Bind("2 - Fishingrods", "Craftable Fishingrod", true, "Craft the FishingRod at a level 2 Workbench.", 2);
+            rodRecipe = Bind("2 - Fishingrods", "Fishingrod Recipe", Settings.DefaultRodRecipe, "Item1[amount],Item2[amount]", 1);
+            treasure = Bind("3 - Treasure", "Remove Treasure", true, "The game's own fish give no extra (treasure) drops.", 1);
+            entries = new ConfigEntryBase[] { bait, lower, levelLock, rods, craft, rodRecipe, treasure };
+            local = Build(rodRecipe.Value) ?? Build(Settings.DefaultRodRecipe);
+            Stamp();
+            config.SettingChanged += Changed;
+            Active = this;
+        }
+
+        internal Settings Current { get { return remote ?? local; } }
+        internal bool Client { get { return client; } }
+        internal bool Ready { get { return !client || received; } }
+
+        private ConfigEntry<T> Bind<T>(string section, string key, T value, string description, int order)
+        {
+            return config.Bind(section, key, value, new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = order }));
+        }
+
+        private Settings Build(string recipe)
+        {
+            try
+            {
+                Settings s = new Settings(bait.Value, lower.Value, levelLock.Value, rods.Value, craft.Value, recipe, treasure.Value, yaml);
+                error = null; return s;
+            }
+            catch (FormatException e)
+            {
+                if (error != e.Message) Plugin.Warn("Settings were not applied; keeping the last valid ones: " + e.Message);
+                error = e.Message; return null;
+            }
+        }
+
+        private void Apply(Settings next)
+        {
+            if (next == null || next.Same(local)) return;
+            local = next;
+            AuthorityChanged?.Invoke(); Refresh?.Invoke();
+        }
+
+        private void Changed(object sender, EventArgs e) { if (!client) Apply(Build(rodRecipe.Value)); }
+
+        internal void SetYaml(string text)
+        {
+            Settings next = local.WithYaml(text);
+            yaml = text; Apply(next);
+        }
+
+        internal void SetClient(bool value)
+        {
+            if (client == value) return;
+            string[] values = own; own = null;
+            if (values != null) for (int i = 0; i < entries.Length; i++) entries[i].SetSerializedValue(values[i]);
+            client = value; received = false; remote = null;
+            foreach (ConfigEntryBase entry in entries) ((ConfigurationManagerAttributes)entry.Description.Tags[0]).ReadOnly = value;
+            if (!value) Apply(Build(rodRecipe.Value));
+            Refresh?.Invoke();
+        }
+
+        internal void WaitForServer() { received = false; Refresh?.Invoke(); }
+
+        internal void Receive(Settings s)
+        {
+            if (own == null) own = Array.ConvertAll(entries, entry => entry.GetSerializedValue());
+            remote = s; received = true;
+            bait.Value = s.Bait; lower.Value = s.Lower; levelLock.Value = s.Lock; rods.Value = s.Rods;
+            craft.Value = s.Craft; rodRecipe.Value = s.RodRecipe; treasure.Value = s.Treasure;
+            Refresh?.Invoke();
+        }
+
+        // While the server's values are shown, the player's own values are what the .cfg saves and reloads.
+        internal bool SaveOwn(ConfigEntryBase entry, ref string value)
+        {
+            int index = own == null ? -1 : Array.IndexOf(entries, entry);
+            if (index >= 0) value = own[index];
+            return index >= 0;
+        }
+
+        internal bool ReloadOwn(ConfigEntryBase entry, string value)
+        {
+            int index = own == null ? -1 : Array.IndexOf(entries, entry);
+            if (index >= 0) own[index] = value;
+            return index >= 0;
+        }
+
+        private bool Stamp()
+        {
+            System.IO.FileInfo info = new System.IO.FileInfo(config.ConfigFilePath);
+            if (!info.Exists || (info.LastWriteTimeUtc == written && info.Length == length)) return false;
+            written = info.LastWriteTimeUtc; length = info.Length;
+            return true;
+        }
+
+        internal void PollFile(float now)
+        {
+            if (now < nextPoll) return;
+            nextPoll = now + 1f;
+            if (Stamp()) config.Reload();
+        }
+
+        public void Dispose()
+        {
+            SetClient(false);
+            config.SettingChanged -= Changed;
+            if (Active == this) Active = null;
+        }
+    }
+
+    [HarmonyPatch(typeof(ConfigEntryBase), nameof(ConfigEntryBase.GetSerializedValue))]
+    internal static class SaveLocalPreferences
+    {
+        private static bool Prefix(ConfigEntryBase __instance, ref string __result)
+        {
+            return LiveConfig.Active == null || !LiveConfig.Active.SaveOwn(__instance, ref __result);
+        }
+    }
+
+    [HarmonyPatch(typeof(ConfigEntryBase), nameof(ConfigEntryBase.SetSerializedValue))]
+    internal static class ReloadLocalPreferences
+    {
+        private static bool Prefix(ConfigEntryBase __instance, string value)
+        {
+            return LiveConfig.Active == null || !LiveConfig.Active.ReloadOwn(__instance, value);
+        }
+    }
 }

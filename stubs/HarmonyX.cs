@@ -1,0 +1,9 @@
+// Stand-in for the one member of HarmonyX (the Harmony that BepInEx ships) that src/ calls and Lib.Harmony lacks.
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        /// <summary>Removes every patch that this Harmony instance made.</summary>
+        public static void UnpatchSelf(this Harmony harmony) { harmony.UnpatchAll(harmony.Id); }
+    }
+}
