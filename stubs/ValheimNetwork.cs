@@ -144,14 +144,13 @@ public class ZNet : MonoBehaviour
     private void Update()
     {
         while (m_listener != null && m_listener.Pending()) Add(new ZNetPeer(new ZRpc(m_listener.AcceptTcpClient()), false));
-        bool hadServer = m_peers.Exists(peer => peer.m_server);
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
             bool open = peer.m_rpc.IsConnected();
             peer.m_rpc.Update();
             if (!open) Disconnect(peer);
         }
-        if (hadServer && m_peers.Count == 0)
+        if (!m_isServer && m_peers.Count == 0 && instance == this)
         {
             if (m_connectionStatus < ConnectionStatus.ErrorVersion) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
             Shutdown();

@@ -129,7 +129,7 @@ namespace FishermansFixes
             float level = player.GetSkillLevel(Skills.SkillType.Fishing);
             if (BaitCatalog.MeetsLevel(level, required)) return bait;
             foreach (ItemDrop.ItemData alternate in player.GetInventory().GetAllItems())
-                if (alternate.m_shared.m_ammoType == weapon.m_shared.m_ammoType && alternate.m_stack > 0 &&
+                if (!IsFishingRod(alternate) && alternate.m_shared.m_ammoType == weapon.m_shared.m_ammoType && alternate.m_stack > 0 &&
                     BaitCatalog.MeetsLevel(level, Required(alternate))) return alternate;
             return null;
         }
