@@ -45,7 +45,7 @@ public class NetworkTests : Session
         Peer.Invoke(SettingsRpc, package);
         Peer.Invoke("PeerInfo", new ZPackage());
         Until(() => ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected);
-        Game.Frame();
+        Game.Wait(1.5f);
         Assert.True(Hits("FishingBait", "Fish3") > 0);
         Assert.Contains("FishingRod x1 at piece_workbench level 2: Stone[7]", Game.Execute("recipes"));
         Assert.EndsWith("Remove Treasure = False (read-only)", Game.Execute("status"));
