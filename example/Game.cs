@@ -150,9 +150,9 @@ public sealed class Game
             if (caught == null) return "no fish " + words[1];
             List<ItemDrop.ItemData> items = Player.GetInventory().GetAllItems();
             int before = items.Count;
-            FishingFloat line_ = Float("");
-            line_.Catch(caught, Player);
-            Object.Destroy(line_.gameObject);
+            FishingFloat hook = Float("");
+            hook.Catch(caught, Player);
+            Object.Destroy(hook.gameObject);
             return "catch " + words[1] + ": " + string.Join(", ", items.Skip(before).Select(i => i.m_dropPrefab.name));
         case "recipes 1":
             return string.Join("\n", Database.m_recipes.Where(r => r && r.m_enabled && r.m_item && r.m_item.name.StartsWith("Fishing"))

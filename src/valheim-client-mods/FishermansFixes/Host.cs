@@ -149,16 +149,18 @@ namespace FishermansFixes
         }
 
         // While the server's values are shown, the player's own values are what the .cfg saves and reloads.
+        private int OwnIndex(ConfigEntryBase entry) { return own == null ? -1 : Array.IndexOf(entries, entry); }
+
         internal bool SaveOwn(ConfigEntryBase entry, ref string value)
         {
-            int index = own == null ? -1 : Array.IndexOf(entries, entry);
+            int index = OwnIndex(entry);
             if (index >= 0) value = own[index];
             return index >= 0;
         }
 
         internal bool ReloadOwn(ConfigEntryBase entry, string value)
         {
-            int index = own == null ? -1 : Array.IndexOf(entries, entry);
+            int index = OwnIndex(entry);
             if (index >= 0) own[index] = value;
             return index >= 0;
         }
