@@ -56,7 +56,7 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin info = type.GetCustomAttribute<BepInPlugin>();
                 if (info == null || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
-                Console.WriteLine("[Info:BepInEx] Loading [" + info.Name + " " + info.Version + "]");
+                new ManualLogSource("BepInEx").LogInfo("Loading [" + info.Name + " " + info.Version + "]");
                 plugins.Add((BaseUnityPlugin)typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(type).Invoke(ManagerObject, null));
             }
             return plugins;
@@ -120,7 +120,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Convert.ChangeType(value, SettingType, CultureInfo.InvariantCulture); }
-            catch (FormatException) { Console.WriteLine("[Warning:BepInEx] Config value of setting \"" + Definition.Key + "\" could not be parsed and will be ignored: " + value); }
+            catch (FormatException) { new ManualLogSource("BepInEx").LogWarning("Config value of setting \"" + Definition.Key + "\" could not be parsed and will be ignored: " + value); }
         }
     }
 
