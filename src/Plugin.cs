@@ -79,7 +79,7 @@ namespace FishermansFixes
             BeginNetwork(ZNet.instance);
             QueueRefresh();
             Refresh();
-            Logger.LogInfo(Plugin.ModName + " 1.0.0 loaded.");
+            Logger.LogInfo(Plugin.ModName + " " + PluginVersion + " loaded.");
         }
 
         internal static void Warn(string message)
@@ -146,7 +146,7 @@ namespace FishermansFixes
             {
                 yamlInfo.Refresh();
                 if (!yamlInfo.Exists) return;
-                if (yamlInfo.Length > 128L * 1024L) throw new FormatException("baits.yaml exceeds 128 KiB.");
+                if (yamlInfo.Length > BaitCatalog.MaxBytes) throw new FormatException("baits.yaml exceeds 128 KiB.");
                 string text = File.ReadAllText(yamlInfo.FullName);
                 settings.SetYaml(text);
                 yamlWrite = yamlInfo.LastWriteTimeUtc; yamlLength = yamlInfo.Length; yamlObserved = true;
@@ -286,7 +286,7 @@ namespace FishermansFixes
             Logger.LogWarning(message);
             bool cooperative = connection.Version != null;
             if (cooperative) rpc.Invoke(RejectedRpc, message);
-            rpc.Invoke("Error", cooperative ? 3 : 5);
+            rpc.Invoke("Error", (int)(cooperative ? ZNet.ConnectionStatus.ErrorVersion : ZNet.ConnectionStatus.ErrorConnectFailed));
         }
 
         private void ReceiveRejection(ZRpc rpc, string message)
@@ -344,7 +344,7 @@ namespace FishermansFixes
                 if (network && network.IsServer())
                 {
                     Logger.LogWarning(Requirement(null) + " Connection registration was not verified.");
-                    rpc.Invoke("Error", 5);
+                    rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorConnectFailed);
                 }
                 else FailClient("The connection could not verify " + Plugin.ModName + " " + PluginVersion + ".");
                 return false;
@@ -366,7 +366,7 @@ namespace FishermansFixes
                 ZPackage package = new ZPackage();
                 package.Write(Protocol); current.Write(package);
                 settingsPacket = package.GetArray(); encodedSettings = current;
-                if (settingsPacket.Length > 256 * 1024) throw new FormatException("Settings packet is too large.");
+                if (settingsPacket.Length > Settings.MaxPacket) throw new FormatException("Settings packet is too large.");
             }
             rpc.Invoke(SettingsRpc, new ZPackage(settingsPacket));
         }
@@ -385,7 +385,7 @@ namespace FishermansFixes
             if (!VersionMatches(connection.Version) || connection.Rejected) return;
             try
             {
-                if (data == null || data.Size() < 7 || data.Size() > 256 * 1024 || data.ReadInt() != Protocol)
+                if (data == null || data.Size() < 7 || data.Size() > Settings.MaxPacket || data.ReadInt() != Protocol)
                     throw new FormatException("Invalid settings packet or protocol.");
                 Settings next = Settings.Read(data);
                 if (data.GetPos() != data.Size()) throw new FormatException("Unexpected data in settings packet.");
