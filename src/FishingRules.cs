@@ -149,9 +149,9 @@ namespace FishermansFixes
     {
         private static bool Prefix(Fish __instance, FishingFloat ff, ref bool __result)
         {
-            bool h;
-            if (!BaitRules.Test(__instance, ff, out h)) return true;
-            __result = h;
+            bool bites;
+            if (!BaitRules.Test(__instance, ff, out bites)) return true;
+            __result = bites;
             return false;
         }
     }

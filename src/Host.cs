@@ -45,13 +45,13 @@ namespace FishermansFixes
 
         internal static Settings Read(ZPackage p)
         {
-            bool bait = p.ReadBool(), lower = true, levelLock = false, rods, craft = true, trt;
+            bool bait = p.ReadBool(), lower = true, levelLock = false, rods, craft = true, treasure;
             string yaml = "", rodRecipe = DefaultRodRecipe;
             if (bait) { lower = p.ReadBool(); levelLock = p.ReadBool(); yaml = p.ReadString(); }
             rods = p.ReadBool();
             if (rods) { craft = p.ReadBool(); if (craft) rodRecipe = p.ReadString(); }
-            trt = p.ReadBool();
-            return new Settings(bait, lower, levelLock, rods, craft, rodRecipe, trt, yaml);
+            treasure = p.ReadBool();
+            return new Settings(bait, lower, levelLock, rods, craft, rodRecipe, treasure, yaml);
         }
     }
 

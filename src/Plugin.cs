@@ -493,7 +493,7 @@ namespace FishermansFixes
                 foreach (ObjectDB db in databases)
                 {
                     if (db.m_items == null || db.m_recipes == null || !Item(db, "FishingRod") || !visited.Add(db.m_recipes)) continue;
-                    if (bait) foreach (BaitDefinition bait_ in s.Catalog.Baits.Values) if (!string.IsNullOrWhiteSpace(bait_.Recipe)) AddPlans(plans, db, bait_.Name, bait_.Recipe, false);
+                    if (bait) foreach (BaitDefinition definition in s.Catalog.Baits.Values) if (!string.IsNullOrWhiteSpace(definition.Recipe)) AddPlans(plans, db, definition.Name, definition.Recipe, false);
                     if (rod) AddPlans(plans, db, "FishingRod", s.RodRecipe, true);
                 }
                 foreach (Plan plan in plans)
